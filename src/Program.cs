@@ -5,7 +5,7 @@ using System.Reflection;
 using System.Text;
 using System.Data;
 using System.Data.OleDb;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.IO;
 using System.Xml.Serialization;
 using System.Globalization;
@@ -51,6 +51,7 @@ namespace AlwaysOnSyncronizer
         {
             try
             {
+                XmlConfigurator.Configure();
                 application_name = Program.ProductName;
 
                 assembly = GetAssemblyVersion();
@@ -1463,12 +1464,12 @@ namespace AlwaysOnSyncronizer
                 if (!windows_authentication)
                 {
                     //Sql authentication
-                    connection_string = string.Format("data source={0}; initial catalog=master; Application Name={3}; User ID={1};Password={2}; persist security info=False;", server, sql_user, sql_passowrd, application_name);
+                    connection_string = string.Format("data source={0}; initial catalog=master; Application Name={3}; User ID={1};Password={2}; persist security info=False; Encrypt=False;", server, sql_user, sql_passowrd, application_name);
                 }
                 else
                 {
                     //Windows authentication
-                    connection_string = string.Format("data source={0}; initial catalog=master; Application Name={1}; integrated security=SSPI; persist security info=False;", server, application_name);
+                    connection_string = string.Format("data source={0}; initial catalog=master; Application Name={1}; integrated security=SSPI; persist security info=False; Encrypt=False;", server, application_name);
                 }
             }
             catch (Exception e)
