@@ -533,10 +533,10 @@ namespace AlwaysOnSyncronizer
                     DataTable3 = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.Text, "dbo.get_jobs @all_objects = 0").Tables[0];
 
                 // The exclusions are a comma-separated list of regular expressions, trimmed and
-                // matched case-insensitively anywhere in the job name unless anchored. An empty
-                // setting yields the pattern "", which matches every name, so no job is scripted.
+                // matched case-insensitively anywhere in the job name unless anchored. Empty
+                // entries are left out, so an empty setting excludes no job.
                 // A null setting throws, and that is logged.
-                IEnumerable<string> patterns = script_jobs_to_exclude.Split(',').Select(job => job.Trim());
+                IEnumerable<string> patterns = script_jobs_to_exclude.Split(',').Select(job => job.Trim()).Where(pattern => pattern.Length > 0);
                 List<String> jobs = new List<string>();
                 foreach (DataRow dr in DataTable3.Rows)
                 {
@@ -1052,13 +1052,13 @@ namespace AlwaysOnSyncronizer
                 if (row_count == 0)
                 {
                     WriteToLog(server, "Info", "No operators differences found");
-                    // In this case the summary gets an empty string instead of a "No ... found"
-                    // line. The method also returns an empty string after scripting, because
-                    // result is never set.
+                    result = "No operators differences found";
                     return result;
                 }
 
                 WriteToLog(server, "Info", string.Format("Scripting {0} operators differences...", row_count));
+
+                result = string.Format("Found {0} operators differences...", row_count.ToString());
 
                 SqlConnection conn = new SqlConnection(connection_string);
                 ServerConnection sc = new ServerConnection(conn);
