@@ -74,6 +74,7 @@ namespace SqlServerStandIn
 
             using (client)
             {
+                client.NoDelay = true;
                 try
                 {
                     NetworkStream stream = client.GetStream();
