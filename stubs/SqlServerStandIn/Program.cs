@@ -381,10 +381,7 @@ namespace SqlServerStandIn
                 case "int": writer.Write((byte)4); writer.Write(value.GetInt32()); break;
                 case "bigint": writer.Write((byte)8); writer.Write(value.GetInt64()); break;
                 case "tinyint": writer.Write((byte)1); writer.Write(value.GetByte()); break;
-                case "bit":
-                    writer.Write((byte)1);
-                    writer.Write((byte)(value.ValueKind == JsonValueKind.True || (value.ValueKind == JsonValueKind.Number && value.GetInt32() != 0) ? 1 : 0));
-                    break;
+                case "bit": writer.Write((byte)1); writer.Write(value.GetBoolean()); break;
                 case "datetime":
                     DateTime time = DateTime.Parse(value.GetString(), System.Globalization.CultureInfo.InvariantCulture);
                     writer.Write((byte)8);
