@@ -1118,6 +1118,7 @@ namespace AlwaysOnSyncronizer
                                 sb2.AppendLine(string.Format("   @name = '{0}'", EscapeSqlLiteral(operator_name)));
                                 sb2.AppendLine(string.Format("  ,@new_name = '{0}'", EscapeSqlLiteral(name)));
                                 sb2.AppendLine(string.Format("  ,@enabled = {0}", enabled));
+                                sb2.AppendLine(string.Format("  ,@email_address = '{0}'", EscapeSqlLiteral(email_address)));
                                 sb2.AppendLine(string.Format("  ,@pager_address = '{0}'", EscapeSqlLiteral(pager_address)));
                                 sb2.AppendLine(string.Format("  ,@weekday_pager_start_time = {0}", weekday_pager_start_time.ToString()));
                                 sb2.AppendLine(string.Format("  ,@weekday_pager_end_time = {0}", weekday_pager_end_time.ToString()));

@@ -61,11 +61,13 @@ namespace AlwaysOnSyncronizer.Tests
             Assert.Contains("dbo.insert_permissions_snapshot", run.Primary);
         }
 
-        [Fact]
-        public void Jobs_are_scripted_by_SMO_but_the_excluded_ones()
+        [Theory]
+        [InlineData("^syspolicy_")]
+        [InlineData("^syspolicy_,")]
+        public void Jobs_are_scripted_by_SMO_but_the_excluded_ones(string jobs_to_exclude)
         {
             ProgramRun run = new ProgramRun();
-            run.RunWithStandIns(new[] { "ScriptJobs" });
+            run.RunWithStandIns(new[] { "ScriptJobs" }, jobs_to_exclude: jobs_to_exclude);
 
             string script = run.ScriptFile("Jobs");
             Assert.Contains("GO\n\nIF EXISTS (SELECT * FROM msdb.dbo.sysjobs j WHERE j.name = N'Nightly backup') EXEC msdb.dbo.sp_delete_job @job_name= N'Nightly backup', @delete_unused_schedule = 1;\n", script);
@@ -124,6 +126,7 @@ namespace AlwaysOnSyncronizer.Tests
                 "   @name = 'DBA Pager'",
                 "  ,@new_name = 'DBA Pager'",
                 "  ,@enabled = 1",
+                "  ,@email_address = 'dba@example.com'",
                 "  ,@pager_address = 'dba-pager@example.com'",
                 "  ,@weekday_pager_start_time = 80000",
                 "  ,@weekday_pager_end_time = 180000",

@@ -61,10 +61,11 @@ namespace AlwaysOnSyncronizer.Tests
         /// <summary>
         /// Runs with the sample Servers.config pointed at a primary stand-in answering from
         /// primary.json and a secondary stand-in with no answers, every Script* option and
-        /// ExecuteScriptFiles false but the ones named. Changed appSettings run a copy of the
-        /// program, beside its own copy of the program's .config, with the SMTP server on Port.
+        /// ExecuteScriptFiles false but the ones named, and ScriptJobsToExclude when given. Changed
+        /// appSettings run a copy of the program, beside its own copy of the program's .config,
+        /// with the SMTP server on Port.
         /// </summary>
-        public void RunWithStandIns(string[] options_turned_on, IDictionary<string, string> settings = null)
+        public void RunWithStandIns(string[] options_turned_on, IDictionary<string, string> settings = null, string jobs_to_exclude = null)
         {
             List<Process> servers = new List<Process>();
             StringBuilder primary = new StringBuilder(), secondary = new StringBuilder(), mail = new StringBuilder();
@@ -78,6 +79,8 @@ namespace AlwaysOnSyncronizer.Tests
                 XDocument servers_config = XDocument.Load(Path.Combine(ProgramFolder, "Servers.config"));
                 foreach (XElement option in servers_config.Descendants().Where(e => (e.Name.LocalName.StartsWith("Script") || e.Name.LocalName == "ExecuteScriptFiles") && bool.TryParse(e.Value, out _)))
                     option.Value = options_turned_on.Contains(option.Name.LocalName) ? "true" : "false";
+                if (jobs_to_exclude != null)
+                    servers_config.Descendants("ScriptJobsToExclude").Single().Value = jobs_to_exclude;
                 servers_config.Descendants("PrimaryReplica").Single().Value = "127.0.0.1," + primary_port;
                 servers_config.Descendants("SecondaryReplica").Single().Value = "127.0.0.1," + secondary_port;
                 servers_config.Save(Path.Combine(WorkingFolder, "Servers.config"));
