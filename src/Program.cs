@@ -170,6 +170,7 @@ namespace AlwaysOnSyncronizer
 
                             StreamReader reader = new StreamReader(f);
                             script = reader.ReadToEnd();
+                            reader.Close();
 
                             // Job scripts separate batches with GO, which the SMO connection
                             // handles. They are therefore run as a whole through SMO with
@@ -181,6 +182,7 @@ namespace AlwaysOnSyncronizer
                                 Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server(sc);
 
                                 server.ConnectionContext.ExecuteNonQuery(script, Microsoft.SqlServer.Management.Common.ExecutionTypes.ContinueOnError);
+                                sc.Disconnect();
 
                                 continue;
                             }
@@ -611,6 +613,7 @@ namespace AlwaysOnSyncronizer
                 sw.WriteLine("-- Number of objects scripted: " + i.ToString() + "\r\n\r\n");
                 sw.Write(sb.ToString());
                 sw.Close();
+                sc.Disconnect();
 
                 WriteToLog(primary_replica, "Info", "Scripting Jobs completed");
 
@@ -744,6 +747,7 @@ namespace AlwaysOnSyncronizer
                 sw.WriteLine("-- Number of objects scripted: " + i.ToString() + "\r\n\r\n");
                 sw.Write(sb.ToString());
                 sw.Close();
+                sc.Disconnect();
 
                 WriteToLog(primary_replica, "Info", "Scripting Jobs completed");
             }
@@ -1018,6 +1022,7 @@ namespace AlwaysOnSyncronizer
                 sw.WriteLine("-- Number of objects scripted: " + i.ToString() + "\r\n\r\n");
                 sw.Write(sb.ToString());
                 sw.Close();
+                sc.Disconnect();
 
                 WriteToLog(server, "Info", "Scripting linked servers completed");
                 SqlClient.ExecuteNonQuery(connection_string, CommandType.StoredProcedure, "dbo.insert_linked_servers_snapshot");
@@ -1162,6 +1167,7 @@ namespace AlwaysOnSyncronizer
                 sw.WriteLine("-- Number of objects scripted: " + i.ToString() + "\r\n\r\n");
                 sw.Write(sb.ToString());
                 sw.Close();
+                sc.Disconnect();
 
                 WriteToLog(server, "Info", "Scripting operators completed");
 
@@ -1204,7 +1210,7 @@ namespace AlwaysOnSyncronizer
                         sql = string.Format("EXEC master.dbo.is_object_exists @name = '{0}'", EscapeSqlLiteral(filename));
                         if (!Convert.ToBoolean(SqlClient.ExecuteScalar(connection_string, CommandType.Text,sql)))
                         {
-                            script = new StreamReader(f).ReadToEnd();
+                            script = File.ReadAllText(f);
                             // The whole file runs as one command, so it must not contain GO
                             // separators.
                             SqlClient.ExecuteNonQuery(connection_string, CommandType.Text, script);
@@ -1546,14 +1552,14 @@ namespace AlwaysOnSyncronizer
             if (severity == "Error")
             {
                 method_name = new StackTrace().GetFrame(1).GetMethod().Name.ToString().Trim();
-                log.Error(server + " " + method_name + " - " + e.ToString());
+                log.Error(server + " " + method_name + " " + file_name + " - " + e.ToString());
             }
 
             if (severity == "Info")
-                log.Info(server + " " + method_name + " " + e.ToString());
+                log.Info(server + " " + method_name + " " + file_name + " " + e.ToString());
 
             if (severity == "Debug")
-                log.Debug(server + " " + method_name + " " + e.ToString());
+                log.Debug(server + " " + method_name + " " + file_name + " " + e.ToString());
 
         }
 
