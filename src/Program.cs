@@ -168,9 +168,7 @@ namespace AlwaysOnSyncronizer
                             string file = Path.GetFileName(f);
                             WriteToLog(s.SecondaryReplica, "Info", string.Format("Executing script file {0}...", file));
 
-                            StreamReader reader = new StreamReader(f);
-                            script = reader.ReadToEnd();
-                            reader.Close();
+                            script = File.ReadAllText(f);
 
                             // Job scripts separate batches with GO, which the SMO connection
                             // handles. They are therefore run as a whole through SMO with
