@@ -436,9 +436,9 @@ namespace AlwaysOnSyncronizer
 
             try
             {
-                DataTable DataTable3 = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.StoredProcedure, "dbo.get_logins").Tables[0];
+                DataTable logins = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.StoredProcedure, "dbo.get_logins").Tables[0];
 
-                int row_count = DataTable3.Rows.Count;
+                int row_count = logins.Rows.Count;
                 if (row_count == 0)
                 {
                     WriteToLog(primary_server, "Info", "No login differences found");
@@ -458,7 +458,7 @@ namespace AlwaysOnSyncronizer
 
                 StringBuilder sb = new StringBuilder();
 
-                foreach (DataRow row in DataTable3.Rows)
+                foreach (DataRow row in logins.Rows)
                 {
                     login = row["name"].ToString();
                     action = row["action"].ToString();
@@ -524,13 +524,13 @@ namespace AlwaysOnSyncronizer
 
             try
             {
-                DataTable DataTable3;
+                DataTable listed_jobs;
                 // With script_with_no_comparassion set, every job is listed. Otherwise
                 // @all_objects = 0 is passed to dbo.get_jobs.
                 if (script_with_no_comparassion)
-                    DataTable3 = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.Text, "dbo.get_jobs").Tables[0];
+                    listed_jobs = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.Text, "dbo.get_jobs").Tables[0];
                 else
-                    DataTable3 = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.Text, "dbo.get_jobs @all_objects = 0").Tables[0];
+                    listed_jobs = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.Text, "dbo.get_jobs @all_objects = 0").Tables[0];
 
                 // The exclusions are a comma-separated list of regular expressions, trimmed and
                 // matched case-insensitively anywhere in the job name unless anchored. Empty
@@ -538,7 +538,7 @@ namespace AlwaysOnSyncronizer
                 // A null setting throws, and that is logged.
                 IEnumerable<string> patterns = script_jobs_to_exclude.Split(',').Select(job => job.Trim()).Where(pattern => pattern.Length > 0);
                 List<String> jobs = new List<string>();
-                foreach (DataRow dr in DataTable3.Rows)
+                foreach (DataRow dr in listed_jobs.Rows)
                 {
                     string job_name = dr["name"].ToString();
 
@@ -642,7 +642,7 @@ namespace AlwaysOnSyncronizer
             try
             {
                 //Snapshot secondary replica
-                DataTable DataTable1 = SqlClient.ExecuteDataset(secondary_replica_connection_string, CommandType.Text, "dbo.get_jobs_for_snapshot @is_primary = 0").Tables[0];
+                DataTable secondary_snapshot = SqlClient.ExecuteDataset(secondary_replica_connection_string, CommandType.Text, "dbo.get_jobs_for_snapshot @is_primary = 0").Tables[0];
 
                 string destination_table = "jobs_snapshot_secondary";
                 string command = string.Format("TRUNCATE TABLE {0}", destination_table);
@@ -651,7 +651,7 @@ namespace AlwaysOnSyncronizer
                 // query must exist in the destination table under the same name.
                 using (SqlBulkCopy bulkcopy = new SqlBulkCopy(primary_replica_connection_string))
                 {
-                    foreach (DataColumn col in DataTable1.Columns)
+                    foreach (DataColumn col in secondary_snapshot.Columns)
                     {
                         bulkcopy.ColumnMappings.Add(col.ColumnName, col.ColumnName);
                     }
@@ -660,32 +660,32 @@ namespace AlwaysOnSyncronizer
                     // rows.
                     SqlClient.ExecuteNonQuery(primary_replica_connection_string, CommandType.Text, command);
 
-                    bulkcopy.WriteToServer(DataTable1);
+                    bulkcopy.WriteToServer(secondary_snapshot);
                 }
 
                 //Snapshot primary replica
-                DataTable DataTable2 = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.Text, "dbo.get_jobs_for_snapshot @is_primary = 1").Tables[0];
+                DataTable primary_snapshot = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.Text, "dbo.get_jobs_for_snapshot @is_primary = 1").Tables[0];
 
                 destination_table = "jobs_snapshot_primary";
                 command = string.Format("TRUNCATE TABLE {0}", destination_table);
 
                 using (SqlBulkCopy bulkcopy = new SqlBulkCopy(primary_replica_connection_string))
                 {
-                    foreach (DataColumn col in DataTable1.Columns)
+                    foreach (DataColumn col in secondary_snapshot.Columns)
                     {
                         bulkcopy.ColumnMappings.Add(col.ColumnName, col.ColumnName);
                     }
                     bulkcopy.DestinationTableName = destination_table;
                     SqlClient.ExecuteNonQuery(primary_replica_connection_string, CommandType.Text, command);
 
-                    bulkcopy.WriteToServer(DataTable2);
+                    bulkcopy.WriteToServer(primary_snapshot);
                 }
 
-                DataTable DataTable3 = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.Text, "dbo.get_jobs").Tables[0];
+                DataTable listed_jobs = SqlClient.ExecuteDataset(primary_replica_connection_string, CommandType.Text, "dbo.get_jobs").Tables[0];
 
                 IEnumerable<string> patterns = script_jobs_to_exclude.Split(',').Select(job => job.Trim());
                 List<String> jobs = new List<string>();
-                foreach (DataRow dr in DataTable3.Rows)
+                foreach (DataRow dr in listed_jobs.Rows)
                 {
                     string job_name = dr["name"].ToString();
 
