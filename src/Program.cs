@@ -40,10 +40,10 @@ namespace AlwaysOnSyncronizer
             {
                 // Indexing [0] throws if the assembly has no AssemblyProduct attribute. That
                 // exception is caught by the outer handler in Main.
-                Assembly entryAssembly = Assembly.GetExecutingAssembly();
-                object[] customAttributes = entryAssembly.GetCustomAttributes(typeof(AssemblyProductAttribute), false);
-                AssemblyProductAttribute installerNameAttribute = (AssemblyProductAttribute)customAttributes[0];
-                return installerNameAttribute.Product;
+                Assembly executingAssembly = Assembly.GetExecutingAssembly();
+                object[] customAttributes = executingAssembly.GetCustomAttributes(typeof(AssemblyProductAttribute), false);
+                AssemblyProductAttribute productAttribute = (AssemblyProductAttribute)customAttributes[0];
+                return productAttribute.Product;
             }
         }
 
