@@ -1459,7 +1459,7 @@ namespace AlwaysOnSyncronizer
         /// called as dbo.* or master.dbo.*. Application Name puts the product name into the
         /// server's session information.
         /// </summary>
-        private static string GetConnectionString(string server, bool windows_authentication, string sql_user, string sql_passowrd)
+        private static string GetConnectionString(string server, bool windows_authentication, string sql_user, string sql_password)
         {
             string connection_string = string.Empty;
 
@@ -1469,7 +1469,7 @@ namespace AlwaysOnSyncronizer
                 if (!windows_authentication)
                 {
                     //Sql authentication
-                    connection_string = string.Format("data source={0}; initial catalog=master; Application Name={3}; User ID={1};Password={2}; persist security info=False; Encrypt=False;", server, sql_user, sql_passowrd, application_name);
+                    connection_string = string.Format("data source={0}; initial catalog=master; Application Name={3}; User ID={1};Password={2}; persist security info=False; Encrypt=False;", server, sql_user, sql_password, application_name);
                 }
                 else
                 {
