@@ -114,7 +114,7 @@ namespace AlwaysOnSyncronizer
 
                     // The folder path is only computed here. It is created on disk later, and only
                     // by a scripter that finds at least one difference.
-                    script_folder = Path.Combine(GetScriptFolderName(s.PrimaryReplica));
+                    script_folder = GetScriptFolderName(s.PrimaryReplica);
 
 
                     primary_replica_connection_string = GetConnectionString(s.PrimaryReplica, s.PrimaryReplicaWindowsAuthentication, s.PrimaryReplicaSQLUser, s.PrimaryReplicaSQLPassword);
@@ -329,8 +329,7 @@ namespace AlwaysOnSyncronizer
 
             if (script_jobs)
             {
-                string result = string.Empty;
-                result = ScriptJobs(primary_replica_connection_string, primary_replica, script_folder, script_jobs_to_exclude, script_with_no_comparassion);
+                string result = ScriptJobs(primary_replica_connection_string, primary_replica, script_folder, script_jobs_to_exclude, script_with_no_comparassion);
                 message = message + Environment.NewLine + result;
             }
 
@@ -1509,7 +1508,7 @@ namespace AlwaysOnSyncronizer
 
             if (severity == "Error")
             {
-                method_name = new StackTrace().GetFrame(1).GetMethod().Name.ToString().Trim();
+                method_name = new StackTrace().GetFrame(1).GetMethod().Name.Trim();
                 log.Error(server + " " + method_name + " - " + message);
             }
 
@@ -1531,7 +1530,7 @@ namespace AlwaysOnSyncronizer
 
             if (severity == "Error")
             {
-                method_name = new StackTrace().GetFrame(1).GetMethod().Name.ToString().Trim();
+                method_name = new StackTrace().GetFrame(1).GetMethod().Name.Trim();
                 log.Error(server + " " + method_name + " - " + e.ToString());
             }
 
@@ -1549,7 +1548,7 @@ namespace AlwaysOnSyncronizer
 
             if (severity == "Error")
             {
-                method_name = new StackTrace().GetFrame(1).GetMethod().Name.ToString().Trim();
+                method_name = new StackTrace().GetFrame(1).GetMethod().Name.Trim();
                 log.Error(server + " " + method_name + " " + file_name + " - " + e.ToString());
             }
 
@@ -1563,9 +1562,7 @@ namespace AlwaysOnSyncronizer
 
         private static string GetAssemblyVersion()
         {
-            Assembly a = Assembly.GetExecutingAssembly();
-            string version = a.GetName().Version.ToString();
-            return version;
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
 
         /// <summary>
