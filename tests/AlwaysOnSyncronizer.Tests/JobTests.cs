@@ -8,7 +8,7 @@ using Xunit;
 namespace AlwaysOnSyncronizer.Tests
 {
     /// <summary>
-    /// One test a job, each against the stand-ins with only the option it checks turned on.
+    /// The program's tasks, each run against the stand-ins with only the option it checks turned on.
     /// </summary>
     public class JobTests
     {
